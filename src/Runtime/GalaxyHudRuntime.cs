@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ZalraRo.Compatibility;
 using ZalraRo.Config;
 using ZalraRo.Data;
 using ZalraRo.UI;

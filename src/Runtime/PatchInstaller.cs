@@ -207,7 +207,7 @@ namespace ZalraRo.Runtime
         public void Uninstall()
         {
             // Removes every patch registered under this installer's Harmony id.
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
         }
     }
 
