@@ -21,6 +21,7 @@ namespace ZalraRo.Tests
     {
         private readonly TextWriter _console = System.Console.Out;
         private readonly StringWriter _log = new StringWriter();
+        private bool _stopped;
         public readonly string Directory = Path.Combine(Path.GetTempPath(), "zalraro-" + Guid.NewGuid().ToString("N"));
         public readonly Host Host;
 
@@ -60,9 +61,17 @@ namespace ZalraRo.Tests
             EnemyHud.instance.m_huds.TryGetValue(character, out EnemyHud.HudData hud) && hud.m_gui.transform.childCount > 0
                 ? hud.m_gui.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name.StartsWith("BGH_")) : null;
 
+        /// <summary>Destroys the plug-ins as the game does on quit; the config folder stays until Dispose.</summary>
+        public void Stop()
+        {
+            if (_stopped) return;
+            _stopped = true;
+            Host.Dispose();
+        }
+
         public void Dispose()
         {
-            try { Host.Dispose(); }
+            try { Stop(); }
             finally
             {
                 System.Console.SetOut(_console);
