@@ -10,6 +10,8 @@ namespace ZalraRo.Tests
 {
     public class StartTests
     {
+        private static bool Patched(MethodBase method) => Harmony.GetPatchInfo(method)?.Owners.Contains("Brivovel.ZalraRo") == true;
+
         [Fact]
         public void J1_LoadsThroughTheChainloaderPatchesTheGameAndSavesEverySettingOnDestroy()
         {
@@ -21,12 +23,13 @@ namespace ZalraRo.Tests
             Assert.Contains("[BGH] Scheduler started.", s.Log);
             Assert.DoesNotContain("Patch target not found", s.Log);
             Assert.DoesNotContain("Harmony patch skipped", s.Log);
-            Assert.Contains(Harmony.GetPatchInfo(target).Prefixes, p => p.owner == "Brivovel.ZalraRo");
+            Assert.True(Patched(target));
+            Assert.True(Patched(AccessTools.Method(typeof(GameCamera), nameof(GameCamera.UpdateCamera))));
             Assert.Equal(7f, ZalraRoPlugin.Settings.CombatHudHz.Value);
 
             s.Stop();
             Assert.Null(ZalraRoPlugin.Runtime);
-            Assert.True(Harmony.GetPatchInfo(target) == null || Harmony.GetPatchInfo(target).Prefixes.Count == 0);
+            Assert.False(Patched(target));
             string saved = File.ReadAllText(s.ConfigPath);
             foreach (FieldInfo field in typeof(GalaxyHudConfig).GetFields())
             {
@@ -46,7 +49,7 @@ namespace ZalraRo.Tests
             Assert.Null(ZalraRoPlugin.Runtime);
             Assert.Null(ZalraRoPlugin.Progress);
             Assert.DoesNotContain("Runtime created", s.Log);
-            Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Hud), nameof(Hud.UpdateHealth))));
+            Assert.False(Patched(AccessTools.Method(typeof(Hud), nameof(Hud.UpdateHealth))));
             Assert.Null(s.Overlay);
         }
     }
