@@ -64,7 +64,11 @@ public class Hud : MonoBehaviour
     }
 }
 
-public class HotkeyBar : MonoBehaviour { }
+public class HotkeyBar : MonoBehaviour
+{
+    // The game refreshes the bar's slots every frame.
+    private void Update() { if (Player.m_localPlayer != null) Hud.s_updated["hotbar"] = Time.frameCount; }
+}
 
 public class GuiBar : MonoBehaviour { }
 
