@@ -233,13 +233,14 @@ namespace ZalraRo.Example
             }
         }
 
-        /// <summary>Holds the keys together for 0.1 s.</summary>
+        /// <summary>Holds the keys together for 0.1 s, then lets go of them for a frame.</summary>
         private void Key(string spec)
         {
             KeyCode[] keys = spec.Split('+').Select(k => Enum.Parse<KeyCode>(k, true)).ToArray();
             foreach (KeyCode key in keys) Input.SetKey(key, true);
             Frames(6);
             foreach (KeyCode key in keys) Input.SetKey(key, false);
+            Frames(1);
         }
 
         /// <summary>Sets a loaded plug-in's setting, as editing it in a configuration manager does.</summary>
