@@ -246,8 +246,13 @@ namespace UnityEngine
             Broadcast("LateUpdate");
             GUI.BeginFrame();
             Broadcast("OnGUI");
-            foreach (Object o in s_destroyQueue.ToArray()) DestroyNow(o);
-            s_destroyQueue.Clear();
+            // What OnDestroy destroys in turn goes too.
+            while (s_destroyQueue.Count > 0)
+            {
+                Object[] batch = s_destroyQueue.ToArray();
+                s_destroyQueue.Clear();
+                foreach (Object o in batch) DestroyNow(o);
+            }
             Input.EndFrame();
         }
 

@@ -119,12 +119,18 @@ namespace ZalraRo.Tests
         }
 
         [Fact]
-        public void J4_BuiltOneOrderAboveTheGameHudAndRebuiltForANewHud()
+        public void J4_BuiltOneOrderAboveTheGameHudShownWithItsRootAndRebuiltForANewHud()
         {
             using var s = new Session();
             s.Run("wait 1");
             Transform first = s.Overlay;
             Assert.Equal(Hud.instance.GetComponentInParent<Canvas>().sortingOrder + 1, first.GetComponent<Canvas>().sortingOrder);
+            Hud.instance.m_rootObject.SetActive(false);
+            s.Run("wait 0.3");
+            Assert.False(first.gameObject.activeSelf);
+            Hud.instance.m_rootObject.SetActive(true);
+            s.Run("wait 0.3");
+            Assert.True(first.gameObject.activeSelf);
 
             GameObject oldHud = Hud.instance.gameObject;
             Object.Instantiate(oldHud, oldHud.transform.parent, false);

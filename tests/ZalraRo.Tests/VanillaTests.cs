@@ -49,6 +49,7 @@ namespace ZalraRo.Tests
             s.Run("wait 1", "set General Enabled false", "wait 0.5");
             Assert.False(s.Overlay.gameObject.activeSelf);
             Assert.All(Parts(), part => Assert.True(Shown(part)));
+            Assert.Same(Minimap.instance.transform, Minimap.instance.m_smallRoot.transform.parent);
             s.Run("set General Enabled true", "wait 0.5");
             Assert.True(s.Overlay.gameObject.activeSelf);
             Assert.False(Shown(Hud.instance.m_healthBarRoot));
