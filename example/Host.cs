@@ -227,7 +227,8 @@ namespace ZalraRo.Example
                 }
             }
             catch (FormatException) { Say("bad number in: " + line.Trim()); }
-            catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is InvalidCastException)
+            catch (IndexOutOfRangeException) { Say("missing argument in: " + line.Trim()); }
+            catch (Exception e) when (e is ArgumentException || e is InvalidCastException)
             {
                 Say("skipped '" + line.Trim() + "': " + e.Message);
             }
