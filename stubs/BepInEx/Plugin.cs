@@ -26,18 +26,12 @@ namespace BepInEx
     public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; }
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
     }
@@ -54,7 +48,7 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info)
-                ? info : new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+                ? info : new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
         }
@@ -99,7 +93,7 @@ namespace BepInEx.Bootstrap
                     .All(d => !present.Contains(d.DependencyGUID) || PluginInfos.ContainsKey(d.DependencyGUID)));
                 if (type == null) (type, metadata) = found[0];
                 found.RemoveAll(p => p.Type == type);
-                var info = new PluginInfo { Metadata = metadata, Location = type.Assembly.Location };
+                var info = new PluginInfo { Location = type.Assembly.Location };
                 PluginInfos[metadata.GUID] = info;
                 System.Console.WriteLine($"[Info:BepInEx] Loading [{metadata.Name} {metadata.Version}]");
                 info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
