@@ -63,7 +63,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    public Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    public Inventory m_inventory = new Inventory(8, 4);
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
     public ItemDrop.ItemData m_ammoItem;
@@ -505,12 +505,11 @@ public struct Vector2i
 
 public class Inventory
 {
-    public string m_name;
     public int m_width, m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
+    public Inventory(int width, int height) { m_width = width; m_height = height; }
 
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;

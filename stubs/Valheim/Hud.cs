@@ -125,7 +125,6 @@ public class EnemyHud : MonoBehaviour
     {
         public Character m_character;
         public GameObject m_gui;
-        public GuiBar m_healthFast;
         public TMP_Text m_name;
     }
 
@@ -161,7 +160,7 @@ public class EnemyHud : MonoBehaviour
         name.transform.SetParent(gui.transform, false);
         var bar = new GameObject("Health", typeof(RectTransform), typeof(Image), typeof(GuiBar));
         bar.transform.SetParent(gui.transform, false);
-        var hud = new HudData { m_character = c, m_gui = gui, m_healthFast = bar.GetComponent<GuiBar>(), m_name = name.GetComponent<TMP_Text>() };
+        var hud = new HudData { m_character = c, m_gui = gui, m_name = name.GetComponent<TMP_Text>() };
         hud.m_name.text = Localization.instance != null ? Localization.instance.Localize(c.GetHoverName()) : c.GetHoverName();
         m_huds[c] = hud;
     }
