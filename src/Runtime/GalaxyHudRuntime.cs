@@ -461,6 +461,7 @@ namespace ZalraRo.Runtime
                 _vanilla.SetNavigationView(_view.Navigation);
                 _vanilla.Bind(_hud);
                 _vanilla.SetInventoryOpen(_inventoryOpen);
+                _presenter.SetHotbarVisible(!_inventoryOpen);
                 _combat.SetEnabled(true);
                 _dirty |= DirtyFlags.All;
             }

@@ -50,9 +50,13 @@ namespace ZalraRo.Tests
             Assert.False(s.Overlay.gameObject.activeSelf);
             Assert.All(Parts(), part => Assert.True(Shown(part)));
             Assert.Same(Minimap.instance.transform, Minimap.instance.m_smallRoot.transform.parent);
-            s.Run("set General Enabled true", "wait 0.5");
+            // The inventory opened while disabled hides the reused overlay's hotbar once enabled.
+            s.Run("inventory open", "wait 0.5", "set General Enabled true", "wait 0.5");
             Assert.True(s.Overlay.gameObject.activeSelf);
             Assert.False(Shown(Hud.instance.m_healthBarRoot));
+            Assert.False(s.Overlay.Find("BGH_Hotbar").gameObject.activeSelf);
+            s.Run("inventory close", "wait 0.5");
+            Assert.True(s.Overlay.Find("BGH_Hotbar").gameObject.activeSelf);
 
             ItemDrop.ItemData axe = s.Player.m_inventory.GetItemAt(0, 0);
             ItemDrop.ItemData.SharedData shared = axe.m_shared;
