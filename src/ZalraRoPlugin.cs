@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace ZalraRo
 {
-    [BepInPlugin("Brivovel.ZalraRo", "ZalraRo", "0.2.3")]
+    [BepInPlugin(Constants.ModGuid, Constants.ModName, Constants.ModVersion)]
     [BepInDependency("brivovel.beldevio.Runeforging", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class ZalraRoPlugin : BaseUnityPlugin
     {
@@ -43,7 +43,7 @@ namespace ZalraRo
             Runtime = new GalaxyHudRuntime(Settings, Logger, modDir);
             Config.SettingChanged += OnSettingChanged;
             Log.LogInfo("[BGH] Runtime created. Mod directory: " + modDir);
-            _patches = new PatchInstaller("Brivovel.ZalraRo", Logger);
+            _patches = new PatchInstaller(Constants.ModGuid, Logger);
             // A failed patch install is only logged: the scheduler below still drives the HUD
             // either way.
             try { _patches.Install(); }

@@ -143,11 +143,11 @@ namespace ZalraRo.UI
             string[] names = assembly.GetManifestResourceNames();
             for (int i = 0; i < names.Length; i++)
             {
-                if (string.Equals(names[i], "ZalraRo.zalraro", StringComparison.Ordinal)) return names[i];
+                if (string.Equals(names[i], Constants.EmbeddedBundleResourceName, StringComparison.Ordinal)) return names[i];
             }
 
-            string configuredName = Path.GetFileName((_config.BundleFileName.Value ?? "zalraro").Trim());
-            if (string.IsNullOrEmpty(configuredName)) configuredName = "zalraro";
+            string configuredName = Path.GetFileName((_config.BundleFileName.Value ?? Constants.DefaultBundleName).Trim());
+            if (string.IsNullOrEmpty(configuredName)) configuredName = Constants.DefaultBundleName;
             string suffix = "." + configuredName;
             for (int i = 0; i < names.Length; i++)
             {
@@ -207,7 +207,7 @@ namespace ZalraRo.UI
         private string? ResolveExistingBundlePath()
         {
             string name = (_config.BundleFileName.Value ?? string.Empty).Trim();
-            if (string.IsNullOrEmpty(name)) name = "zalraro";
+            if (string.IsNullOrEmpty(name)) name = Constants.DefaultBundleName;
             // A rooted name is checked only at that exact path.
             if (Path.IsPathRooted(name)) return File.Exists(name) ? name : null;
 
@@ -230,7 +230,7 @@ namespace ZalraRo.UI
         private string ResolveExpectedExternalPath()
         {
             string name = (_config.BundleFileName.Value ?? string.Empty).Trim();
-            if (string.IsNullOrEmpty(name)) name = "zalraro";
+            if (string.IsNullOrEmpty(name)) name = Constants.DefaultBundleName;
             if (Path.IsPathRooted(name)) return name;
             return Path.Combine(_modDirectory, name);
         }
