@@ -174,9 +174,7 @@ namespace ZalraRo.Data
         public ForsakenPowerSnapshot ReadForsakenPower(Player player)
         {
             if (player == null) return new ForsakenPowerSnapshot();
-            StatusEffect effect = null;
-            float cooldown = 0f;
-            player.GetGuardianPowerHUD(out effect, out cooldown);
+            player.GetGuardianPowerHUD(out StatusEffect effect, out float cooldown);
             return new ForsakenPowerSnapshot
             {
                 Effect = effect,
@@ -262,11 +260,10 @@ namespace ZalraRo.Data
                 _lastBiome = biome;
                 _biomeName = biome.ToString();
             }
-            string name = _biomeName;
             return new NavigationSnapshot
             {
                 Biome = biome,
-                BiomeName = name,
+                BiomeName = _biomeName,
                 X = Mathf.RoundToInt(position.x),
                 Y = Mathf.RoundToInt(position.y),
                 MinuteOfDay = EnvMan.instance != null

@@ -33,8 +33,8 @@ internal sealed class NativeSkillsProgressSource
         var total = default(SkillProgressAccumulator);
         foreach (var t in skills.m_skills)
         {
-            // None and type 999 never enter the average.
-            if (t == null || t.m_skill == Skills.SkillType.None || t.m_skill == (Skills.SkillType)999) continue;
+            // None and All never enter the average.
+            if (t == null || t.m_skill == Skills.SkillType.None || t.m_skill == Skills.SkillType.All) continue;
             // A skill type listed twice counts only once per read.
             if (!_seen.Add(t.m_skill)) continue;
 

@@ -72,7 +72,7 @@ namespace ZalraRo.UI {
             Camera suppliedCamera = _canvas != null && _canvas.renderMode != RenderMode.ScreenSpaceOverlay
                 ? _canvas.worldCamera : null;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(_uiParent,
-                    (Vector2)screen, suppliedCamera, out Vector2 target)) {
+                    screen, suppliedCamera, out Vector2 target)) {
                 HideVisual();
                 return;
             }
