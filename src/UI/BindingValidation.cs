@@ -445,8 +445,8 @@ namespace ZalraRo.UI
                 {
                     // Only these three prefab names skip the second lookup under BGH_Root. For
                     // every other name, a valid standalone prefab is not enough on its own.
-                    bool isEnemyOrBossHud = name == "BGH_EnemyHud" || name == "BGH_BossHud" || name == "BGH_StatusEffectEntry";
-                    if (isEnemyOrBossHud) return true;
+                    bool standalonePrefab = name == "BGH_EnemyHud" || name == "BGH_BossHud" || name == "BGH_StatusEffectEntry";
+                    if (standalonePrefab) return true;
                     GameObject root;
                     // Panels other than the standalone EnemyHud/BossHud/StatusEffectEntry
                     // prefabs must also be present under BGH_Root with the same binding.

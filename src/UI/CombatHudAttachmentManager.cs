@@ -558,16 +558,16 @@ internal sealed class CombatHudAttachmentManager : System.IDisposable
         RestoreOriginalVor(b);
 
         b.Instance.SetActive(false);
-        Stack<GameObject> pool_ = _pools[(int)b.Kind];
+        Stack<GameObject> kindPool = _pools[(int)b.Kind];
         // Per-kind caps match the stack capacities above. Beyond a cap, or with no pool root, the
         // instance is destroyed.
         int maxPool = b.Kind == CombatHudKind.Boss ? 4 : b.Kind == CombatHudKind.Player ? 16 : 32;
-        if (pool && pool_.Count < maxPool && _poolRoot != null)
+        if (pool && kindPool.Count < maxPool && _poolRoot != null)
         {
             // The pool root is inactive, so pooled instances stay hidden while remaining under
             // EnemyHud.
             b.Instance.transform.SetParent(_poolRoot, false);
-            pool_.Push(b.Instance);
+            kindPool.Push(b.Instance);
         }
         else Object.Destroy(b.Instance);
 

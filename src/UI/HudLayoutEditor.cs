@@ -82,7 +82,7 @@ namespace ZalraRo.UI {
                 hotbarPath = "BGH_Hotbar/Binding/Hotbar/Slots";
             }
 
-            string weaponPath = "BGH_Hotbar/Binding/ForsakenPower";
+            string forsakenPath = "BGH_Hotbar/Binding/ForsakenPower";
             string contextPath = "BGH_Hotbar/Binding/Context";
             // The Context group is looked for in three places in order, and the first one found
             // wins.
@@ -99,14 +99,14 @@ namespace ZalraRo.UI {
             // Any one of the three groups is enough to choose the split layout. Register silently
             // skips the groups that are missing.
             bool newHotbar = root.Find(hotbarPath) is RectTransform
-                             || root.Find(weaponPath) is RectTransform
+                             || root.Find(forsakenPath) is RectTransform
                              || root.Find(contextPath) is RectTransform;
             if (newHotbar) {
                 Register(root, "Slots", hotbarPath);
                 Register(root, "Context", contextPath);
-                Register(root, "ForsakenPower", weaponPath);
+                Register(root, "ForsakenPower", forsakenPath);
                 if (!(root.Find(hotbarPath) is RectTransform)
-                    || !(root.Find(weaponPath) is RectTransform)) {
+                    || !(root.Find(forsakenPath) is RectTransform)) {
                     ZalraRoPlugin.Log.LogWarning(
                         "[BGH] Layout editor: incomplete Hotbar groups under Binding (Slots / ForsakenPower).");
                 }

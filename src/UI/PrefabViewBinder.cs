@@ -35,8 +35,8 @@ namespace ZalraRo.UI
         /// </summary>
         private void BindResource(GameObject go, string name, ResourceBarView view)
         {
-            view.Fill = C<Image>(go, $"Binding/{name}/Fill");
-            view.Value = C<TMP_Text>(go, $"Binding/{name}/Value");
+            view.Fill = Get<Image>(go, $"Binding/{name}/Fill");
+            view.Value = Get<TMP_Text>(go, $"Binding/{name}/Value");
         }
 
         public void BindHotbar(GameObject go, OverlayView view)
@@ -47,36 +47,36 @@ namespace ZalraRo.UI
             for (int i = 0; i < 8; i++)
             {
                 int n = i + 1;
-                Transform t = T(go, $"Binding/Slots/Slot{n}");
+                Transform t = Find(go, $"Binding/Slots/Slot{n}");
                 // RarityOutline is the Outline component on the Icon object itself, not a separate
                 // child. With debugging on, a missing Icon is therefore reported by both lookups.
                 view.Hotbar[i] = new HotbarSlotView
                 {
                     Root = t as RectTransform,
-                    Icon = C<Image>(go, $"Binding/Slots/Slot{n}/Icon"),
-                    RarityGlow = C<Image>(go, $"Binding/Slots/Slot{n}/RarityGlow"),
-                    RarityOutline = C<Image>(go, $"Binding/Slots/Slot{n}/Icon")?.GetComponent<Outline>(),
-                    QuantityPanel = T(go, $"Binding/Slots/Slot{n}/Panels/Quantity") as RectTransform,
-                    DurabilityPanel = T(go, $"Binding/Slots/Slot{n}/Panels/Durability") as RectTransform,
-                    Count = C<TMP_Text>(go, $"Binding/Slots/Slot{n}/Panels/Quantity/Count"),
-                    DurabilityBack = C<Image>(go, $"Binding/Slots/Slot{n}/Panels/Durability/DurabilityBack"),
-                    DurabilityFill = C<Image>(go, $"Binding/Slots/Slot{n}/Panels/Durability/DurabilityFill"),
-                    SelectedFrame = C<Image>(go, $"Binding/Slots/Slot{n}/Selected")
+                    Icon = Get<Image>(go, $"Binding/Slots/Slot{n}/Icon"),
+                    RarityGlow = Get<Image>(go, $"Binding/Slots/Slot{n}/RarityGlow"),
+                    RarityOutline = Get<Image>(go, $"Binding/Slots/Slot{n}/Icon")?.GetComponent<Outline>(),
+                    QuantityPanel = Find(go, $"Binding/Slots/Slot{n}/Panels/Quantity") as RectTransform,
+                    DurabilityPanel = Find(go, $"Binding/Slots/Slot{n}/Panels/Durability") as RectTransform,
+                    Count = Get<TMP_Text>(go, $"Binding/Slots/Slot{n}/Panels/Quantity/Count"),
+                    DurabilityBack = Get<Image>(go, $"Binding/Slots/Slot{n}/Panels/Durability/DurabilityBack"),
+                    DurabilityFill = Get<Image>(go, $"Binding/Slots/Slot{n}/Panels/Durability/DurabilityFill"),
+                    SelectedFrame = Get<Image>(go, $"Binding/Slots/Slot{n}/Selected")
                 };
             }
-            view.Forsaken.Root = T(go, "Binding/ForsakenPower") as RectTransform;
-            view.Forsaken.DecorationRoot = T(go, "Decoration/ForsakenPower") as RectTransform;
-            view.Forsaken.Icon = C<Image>(go, "Binding/ForsakenPower/Icon");
-            view.Forsaken.CooldownMask = C<Image>(go, "Binding/ForsakenPower/CooldownMask");
-            view.Forsaken.Timer = C<TMP_Text>(go, "Binding/ForsakenPower/CooldownText");
+            view.Forsaken.Root = Find(go, "Binding/ForsakenPower") as RectTransform;
+            view.Forsaken.DecorationRoot = Find(go, "Decoration/ForsakenPower") as RectTransform;
+            view.Forsaken.Icon = Get<Image>(go, "Binding/ForsakenPower/Icon");
+            view.Forsaken.CooldownMask = Get<Image>(go, "Binding/ForsakenPower/CooldownMask");
+            view.Forsaken.Timer = Get<TMP_Text>(go, "Binding/ForsakenPower/CooldownText");
             // Keeps the sprite the prefab was authored with, read at bind time before anything
             // else assigns Icon.sprite.
             if (view.Forsaken.Icon != null) view.Forsaken.FallbackIcon = view.Forsaken.Icon.sprite;
 
-            view.Context.Root = T(go, "Binding/Context") as RectTransform;
-            view.Context.DecorationRoot = T(go, "Decoration/Context") as RectTransform;
-            view.Context.Icon = C<Image>(go, "Binding/Context/Icon");
-            view.Context.RarityGlow = C<Image>(go, "Binding/Context/RarityGlow");
+            view.Context.Root = Find(go, "Binding/Context") as RectTransform;
+            view.Context.DecorationRoot = Find(go, "Decoration/Context") as RectTransform;
+            view.Context.Icon = Get<Image>(go, "Binding/Context/Icon");
+            view.Context.RarityGlow = Get<Image>(go, "Binding/Context/RarityGlow");
             view.Context.RarityOutline = view.Context.Icon != null ? view.Context.Icon.GetComponent<Outline>() : null;
             // Context panels are optional and never log. Count and both durability images first
             // try the nested "Panels" layout, then a flat child directly under Context.
@@ -95,33 +95,33 @@ namespace ZalraRo.UI
             BindFood(go, "Slot1", view.FoodCarry.Slot1);
             BindFood(go, "Slot2", view.FoodCarry.Slot2);
             BindFood(go, "Slot3", view.FoodCarry.Slot3);
-            view.FoodCarry.Weight = C<TMP_Text>(go, "Binding/Carry/Weight");
-            view.FoodCarry.Slots = C<TMP_Text>(go, "Binding/Carry/Slots");
+            view.FoodCarry.Weight = Get<TMP_Text>(go, "Binding/Carry/Weight");
+            view.FoodCarry.Slots = Get<TMP_Text>(go, "Binding/Carry/Slots");
         }
 
         private void BindFood(GameObject go, string key, FoodSlotView view)
         {
-            view.Icon = C<Image>(go, $"Binding/Food/{key}/Icon");
-            view.Timer = C<TMP_Text>(go, $"Binding/Food/{key}/Timer");
+            view.Icon = Get<Image>(go, $"Binding/Food/{key}/Icon");
+            view.Timer = Get<TMP_Text>(go, $"Binding/Food/{key}/Timer");
         }
 
         public void BindXp(GameObject go, OverlayView view)
         {
-            view.Xp.Level = C<TMP_Text>(go, "Binding/Level");
-            view.Xp.Fill = C<Image>(go, "Binding/Fill");
-            view.Xp.Progress = C<TMP_Text>(go, "Binding/Progress");
+            view.Xp.Level = Get<TMP_Text>(go, "Binding/Level");
+            view.Xp.Fill = Get<Image>(go, "Binding/Fill");
+            view.Xp.Progress = Get<TMP_Text>(go, "Binding/Progress");
         }
 
         public void BindNavigation(GameObject go, OverlayView view)
         {
             view.Navigation.Root = go.GetComponent<RectTransform>();
-            view.Navigation.MapFrame = T(go, "Binding/MapFrame") as RectTransform;
-            view.Navigation.InfoFrame = T(go, "Binding/InfoFrame") as RectTransform;
-            view.Navigation.MapViewport = C<RectTransform>(go, "Binding/MapFrame/MapViewport");
-            view.Navigation.Biome = C<TMP_Text>(go, "Binding/InfoFrame/Biome");
-            view.Navigation.Coordinates = C<TMP_Text>(go, "Binding/InfoFrame/Coordinates");
-            view.Navigation.WorldTime = C<TMP_Text>(go, "Binding/InfoFrame/WorldTime");
-            view.Navigation.WindIcon = C<Image>(go, "Binding/InfoFrame/WindIcon");
+            view.Navigation.MapFrame = Find(go, "Binding/MapFrame") as RectTransform;
+            view.Navigation.InfoFrame = Find(go, "Binding/InfoFrame") as RectTransform;
+            view.Navigation.MapViewport = Get<RectTransform>(go, "Binding/MapFrame/MapViewport");
+            view.Navigation.Biome = Get<TMP_Text>(go, "Binding/InfoFrame/Biome");
+            view.Navigation.Coordinates = Get<TMP_Text>(go, "Binding/InfoFrame/Coordinates");
+            view.Navigation.WorldTime = Get<TMP_Text>(go, "Binding/InfoFrame/WorldTime");
+            view.Navigation.WindIcon = Get<Image>(go, "Binding/InfoFrame/WindIcon");
             // Records the prefab's authored z rotation, or 0 when there is no wind icon.
             view.Navigation.AuthoredWindRotation = view.Navigation.WindIcon != null
                 ? view.Navigation.WindIcon.rectTransform.localEulerAngles.z : 0f;
@@ -130,7 +130,7 @@ namespace ZalraRo.UI
         public void BindStatuses(GameObject go, OverlayView view)
         {
             view.Statuses.Root = go.GetComponent<RectTransform>();
-            view.Statuses.Content = T(go, "Binding/Content") as RectTransform;
+            view.Statuses.Content = Find(go, "Binding/Content") as RectTransform;
         }
 
         /// <summary>
@@ -145,11 +145,11 @@ namespace ZalraRo.UI
             {
                 GameObject = go,
                 Root = go != null ? go.GetComponent<RectTransform>() : null,
-                Name = C<TMP_Text>(go, "Binding/Name"),
-                Fill = C<Image>(go, "Binding/HealthFill"),
-                Health = C<TMP_Text>(go, "Binding/HealthValue"),
-                LevelRoot = T(go, "Binding/LevelBadge") as RectTransform,
-                Level = C<TMP_Text>(go, "Binding/LevelBadge/Level"),
+                Name = Get<TMP_Text>(go, "Binding/Name"),
+                Fill = Get<Image>(go, "Binding/HealthFill"),
+                Health = Get<TMP_Text>(go, "Binding/HealthValue"),
+                LevelRoot = Find(go, "Binding/LevelBadge") as RectTransform,
+                Level = Get<TMP_Text>(go, "Binding/LevelBadge/Level"),
                 EmblemRoot = Optional<RectTransform>(go, "Binding/EmblemBadge")
                           ?? Optional<RectTransform>(go, "Binding/ShowEmblem")
                           ?? Optional<RectTransform>(go, "Binding/Emblem"),
@@ -189,14 +189,14 @@ namespace ZalraRo.UI
             return new StatusRowView
             {
                 GameObject = go,
-                Icon = C<Image>(go, "Binding/Icon"),
-                Name = C<TMP_Text>(go, "Binding/Name"),
-                Timer = C<TMP_Text>(go, "Binding/Timer")
+                Icon = Get<Image>(go, "Binding/Icon"),
+                Name = Get<TMP_Text>(go, "Binding/Name"),
+                Timer = Get<TMP_Text>(go, "Binding/Timer")
             };
         }
 
         /// <summary>
-        /// Unlike C, this never logs, so it suits paths a prefab may legitimately lack.
+        /// Unlike Get, this never logs, so it suits paths a prefab may legitimately lack.
         /// </summary>
         private TComponent Optional<TComponent>(GameObject go, string path) where TComponent : Component
         {
@@ -208,7 +208,7 @@ namespace ZalraRo.UI
         /// Logs only when DebugBindings is on. With a null go the message shows an empty name
         /// before the path.
         /// </summary>
-        private Transform T(GameObject go, string path)
+        private Transform Find(GameObject go, string path)
         {
             Transform tr = go != null ? BindingPaths.Find(go.transform, path) : null;
             if (tr == null && _config.DebugBindings.Value)
@@ -217,12 +217,12 @@ namespace ZalraRo.UI
         }
 
         /// <summary>
-        /// With debugging on, a missing transform is logged twice: once by T as a missing binding
-        /// and once here as a missing component.
+        /// With debugging on, a missing transform is logged twice: once by Find as a missing
+        /// binding and once here as a missing component.
         /// </summary>
-        private TComponent C<TComponent>(GameObject go, string path) where TComponent : Component
+        private TComponent Get<TComponent>(GameObject go, string path) where TComponent : Component
         {
-            Transform tr = T(go, path);
+            Transform tr = Find(go, path);
             TComponent component = tr != null ? tr.GetComponent<TComponent>() : null;
             if (component == null && _config.DebugBindings.Value)
                 _log.LogWarning("[BGH] Missing " + typeof(TComponent).Name + ": " + go?.name + "/" + path);
